@@ -1,0 +1,18 @@
+using System.Data.Common;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+using QXLib;
+
+namespace CYTEVIO
+{
+    public enum QXJsonToTableActionType
+    {
+        None = 0,
+        Add = 1,
+        Update = 2,
+        Delete = 3,
+        Cancel = 4
+    }
+
+}
