@@ -3,17 +3,6 @@ using CYTEVIO;
 
 namespace CYTEVIO
 {
-    /// <summary>
-    /// Shared shape for simple master-data rows with a numeric ID, a data ID, a code and a name.
-    /// </summary>
-    interface IMasterTableItem
-    {
-        public int ID { get; set; }
-        public string DataID { get; set; }
-        public string Code { get; set; }
-        public string Name { get; set; }
-    };
-
     public class MasterTableItem : IMasterTableItem
     {
         /// <summary>

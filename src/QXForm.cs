@@ -171,7 +171,7 @@ public class QXForm
         // Metadata must already have been read from a "meta" section; otherwise this throws before
         // the callback runs.
         ArgumentNullException.ThrowIfNull(MetaData, nameof(MetaData));
-        metaData(MetaData.MetaData);
+        metaData(MetaData.MetaData.Value);
     }
     private void ReadDocMetaData(JsonElement jsonElement)
     {
@@ -595,7 +595,7 @@ public class QXForm
                 }
                 QXFormItemType formItemType = QXFormItemTypeConvertor.FromString(str);
                 // Unknown types are logged and skipped so one bad item does not abort loading.
-                if (formItemType == QXFormItemType.Unknown)
+                if (formItemType == QXFormItemType.None)
                 {
                     QXLog.AddErrLog("Unknown type: " + str);
                     continue;
@@ -605,7 +605,7 @@ public class QXForm
                 {
                     continue;
                 }
-                // CreateFormItem returns null for types without a case there (other than Unknown
+                // CreateFormItem returns null for types without a case there (other than None
                 // and Comment), which would make the next line throw.
                 QXFormItem formItem2 = CreateFormItem(formItemType);
                 // text is initialised to "" and never set to null by GetString here, so the
@@ -1417,14 +1417,14 @@ public class QXForm
     /// Adds a new item to the form using the specified option.
     /// </summary>
     /// <param name="option">The option representing the item model.</param>
-    public void AddItem(Action<QXFormItem> option = null)
+    public void AddItem<T>(Action<T> option = null) where T : QXFormItem, new()
     {
         if (option == null)
         {
             return;
         }
         ArgumentNullException.ThrowIfNull(FormItemList, nameof(FormItemList));
-        QXFormItem itemModel = new QXFormItem();
+        T itemModel = new T();
         option(itemModel);
         itemModel.FormParent = this;
         FormItemList.Add(itemModel);
@@ -2147,7 +2147,7 @@ public class QXForm
             }
             await ParseFormVarAsync();
             
-            using (SKDocument document = SKDocument.CreatePdf(fileName, MetaData.MetaData))
+            using (SKDocument document = SKDocument.CreatePdf(fileName, MetaData.MetaData.Value))
             {
                 int pageCount = 1;
                 int maxPageCount = 1;

@@ -9,7 +9,7 @@ namespace CYTEVIO
     public enum QXJsonToTableActionType
     {
         None = 0,
-        Add = 1,
+        Create = 1,
         Update = 2,
         Delete = 3,
         Cancel = 4

@@ -28,7 +28,7 @@ namespace CYTEVIO
         public string Name { get; set; } = "";
         public bool IsPermission { get; set; } = false;
         public string PermissionGroup { get; set; } = "";
-        public DataIDType DataType { get; set; } = DataIDType.Default;
+        public DataIDType DataType { get; set; } = DataIDType.None;
     }
 
     /// <summary>

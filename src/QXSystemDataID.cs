@@ -1,4 +1,3 @@
-using CYTEVIO.Migration.SqlStm;
 using System;
 using System.Collections.Generic;
 using System.Linq;
