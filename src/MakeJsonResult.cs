@@ -13,7 +13,7 @@ namespace CYTEVIO
     public static class MakeJsonResult
     {
         /// <summary>
-        /// Every reply has a status of "ok", "fail" or "not found" and then either resultObj or
+        /// Every reply has a status of "ok", "fail" or "notfound" and then either resultObj or
         /// info, so clients can branch on status first.
         /// </summary>
         public static JsonResult OKJsonArray(JsonArray? dataArray = null)
@@ -45,15 +45,11 @@ namespace CYTEVIO
             });
         }
 
-        /// <summary>
-        /// This status is "not found" with a space, not the "notfound" named in the summary above;
-        /// clients must match that exact text.
-        /// </summary>
         public static JsonResult NotFound()
         {
             return new JsonResult(new
             {
-                status = "not found",
+                status = "notfound",
                 info = "Not found"
             });
         }

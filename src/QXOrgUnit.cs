@@ -207,8 +207,8 @@ namespace CYTEVIO
             if (string.IsNullOrEmpty(loginName) || string.IsNullOrEmpty(orgUnitCode))
                 return false;
 
-            // Does not look at IsAllow, so a row with isallow 0 still counts as granted.
-            var foundItem = PermissionList.FirstOrDefault(a => a.LoginName == loginName && a.OrgUnitCode == orgUnitCode);
+            // Only an allowed row grants the unit, as in TryGetAllowList.
+            var foundItem = PermissionList.FirstOrDefault(a => a.LoginName == loginName && a.OrgUnitCode == orgUnitCode && a.IsAllow == 1);
             if (foundItem != null)
                 return true;
 

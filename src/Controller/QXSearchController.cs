@@ -17,7 +17,8 @@ namespace CYTEVIO.Controller
             if (parameter == null)
                 return MakeJsonResult.FailNoData("No search parameters provided.");
 
-            QXSearchWorker? searchWorker = null;
+            string? searchID = QXLib.Extensions.QXJsonNode.ToString(parameter["searchid"]);
+            QXSearchWorker? searchWorker = string.IsNullOrEmpty(QXAppsetting.RuntimeData.GetTableName(searchID ?? "")) ? null : new QXMasterTableSearchWorker();
 
             if (searchWorker == null)
             {
