@@ -185,6 +185,10 @@ public class AspNetUserAuthorizationCrudHandler : AuthorizationHandler<Operation
                 {
                     isAuthorized = QXBitwisePermission.HasPermission(per.Permission, QXPermissionFlag.Import);
                 }
+                if (requirement.Name == Operations.Print.Name)
+                {
+                    isAuthorized = QXBitwisePermission.HasPermission(per.Permission, QXPermissionFlag.Print);
+                }
                 if (requirement.Name == Operations.Enable.Name)
                 {
                     isAuthorized = QXBitwisePermission.HasPermission(per.Permission, QXPermissionFlag.Enable);

@@ -350,8 +350,8 @@ namespace CYTEVIO
 
 
         /// <summary>
-        /// Returns true whenever the table is loaded and has rows, even if the id is not found; in
-        /// that case code and name stay empty.
+        /// Returns true only when the id is found in the loaded table; otherwise code and name stay
+        /// empty.
         /// </summary>
         public bool GetCodeNameFromID(string dataID, int id, out string code, out string name)
         {
@@ -368,8 +368,8 @@ namespace CYTEVIO
                     {
                         code = found.Code;
                         name = found.Name;
+                        result = true;
                     }
-                    result = true;
                 }
             }
             return result;

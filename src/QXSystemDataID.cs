@@ -10,10 +10,7 @@ namespace CYTEVIO
     /// </summary>
     public static class QXSystemDataID
     {
-        /// <summary>
-        /// The constant name and its value differ: LengthMeasure holds "ConstMeasure".
-        /// </summary>
-        public const string LengthMeasure            = "ConstMeasure";
+        public const string LengthMeasure            = "LengthMeasure";
         public const string VolumeMeasure            = "VolumeMeasure";
         public const string WeightMeasure            = "WeightMeasure";
         public const string SystemConfiguration      = "SystemConfiguration";
