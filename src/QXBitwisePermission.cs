@@ -21,6 +21,7 @@ public class QXBitwisePermission
     {
         return QXPermissionFlag.Read
        | QXPermissionFlag.Create
+       | QXPermissionFlag.Update
        | QXPermissionFlag.Delete
        | QXPermissionFlag.Cancel
        | QXPermissionFlag.Print
