@@ -265,8 +265,8 @@ public class QXForm
         return properties.Find(x => x.Key == key).Value?.ToString();
     }
     /// <summary>
-    /// For int, float or bool, a value that fails to parse still returns true, with value left at
-    /// default(T). Callers therefore get 0 or false and cannot tell this apart from a real value.
+    /// For int, float or bool, a value that fails to parse is not found: false, with value left at
+    /// default(T), so callers fall back on their own default.
     /// </summary>
     public static bool TryGetProperty<T>(string key, List<KeyValuePair<string, object>> properties, [MaybeNullWhen(false)] out T value)
     {
@@ -301,7 +301,7 @@ public class QXForm
                 value = (T)(object)str;
                 return true;
             }
-            return true;
+            return false;
         }
         catch (Exception)
         {
@@ -344,13 +344,12 @@ public class QXForm
     /// <param name="jsonElement">The JSON element to read.</param>
     private void ReadPage(ref JsonElement jsonElement)
     {
-        // Resets the page to A4 portrait in millimetres. The size is converted to points only when
-        // one of the size setters below runs.
+        // Resets the page to A4 portrait in points; the size settings below may replace it.
         PageInfo = new QXFormPage
         {
             Orientation = "portrait",
             PaperSize = "A4",
-            Size = new SKSize(210f, 297f)
+            Size = GetSizeFromMM(210f, 297f)
         };
         jsonElement.TryGetProperty("size", out JsonElement value);
         if (HasValue(value))
@@ -457,8 +456,7 @@ public class QXForm
             }
         }
         // Every page key, including the ones parsed above, is also stored raw under the "page"
-        // section for GetExtendedProperties. Add throws if a "page" section already exists, for
-        // example one merged from an imported file.
+        // section for GetExtendedProperties, replacing a section merged from an imported file.
         ArgumentNullException.ThrowIfNull(XProperties, nameof(XProperties));
         List<KeyValuePair<string, object>> values = new List<KeyValuePair<string, object>>();
         foreach (JsonProperty item in jsonElement.EnumerateObject())
@@ -474,7 +472,7 @@ public class QXForm
                 values.Add(new KeyValuePair<string, object>(item.Name, item.Value));
             }
         }
-        XProperties.Add("page", values);
+        XProperties["page"] = values;
     }
 
     /// <summary>
@@ -785,9 +783,7 @@ public class QXForm
                             }
                         }
                         // Without its own columns, the table borrows the columns of the first
-                        // table-header item with the same name. This only sees header items loaded
-                        // before this point, meaning those from imports; "page-bg" and
-                        // "page-foreground" of this file are read later.
+                        // table-header item with the same name, from this file or an import.
                         if (FormItemList != null && !isFoundColumnHeader)
                         {
                             List<QXFormItem> formItems = FormItemList.FindAll(x => x.Type == QXFormItemType.TableHeader && x.Name == tableDataName);
@@ -931,8 +927,8 @@ public class QXForm
 
     /// <summary>
     /// Load order matters. Imports are merged first so the file's own sections override them, and
-    /// table-data runs before page-bg/page-foreground, so header fallback in ReadTableData sees
-    /// only imported headers.
+    /// table-data runs after page-bg/page-foreground, so header fallback in ReadTableData sees the
+    /// headers of this file as well as the imported ones.
     /// </summary>
     public async Task LoadFormDataAsync(string fileName = null)
     {
@@ -1055,12 +1051,6 @@ public class QXForm
                 InitFormItemList();
                 ReadPageData(ref page_data_docData);
             }
-            if (FormDoc.RootElement.TryGetProperty("table-data", out JsonElement table_docData))
-            {
-                log = "table-data";
-                InitFormItemList();
-                ReadTableData(ref table_docData);
-            }
             if (FormDoc.RootElement.TryGetProperty("page-bg", out JsonElement page_bg_docData))
             {
                 log = "page-bg";
@@ -1072,6 +1062,12 @@ public class QXForm
                 log = "page-foreground";
                 InitFormItemList();
                 ReadFormItem(ref page_fg_docData, false);
+            }
+            if (FormDoc.RootElement.TryGetProperty("table-data", out JsonElement table_docData))
+            {
+                log = "table-data";
+                InitFormItemList();
+                ReadTableData(ref table_docData);
             }
             if (FormDoc.RootElement.TryGetProperty("data-source", out JsonElement page_ds_docData))
             {
@@ -1909,13 +1905,14 @@ public class QXForm
                         }
                     }
                 }
+                dtb.TotalDataRows = dtb.DataRows?.Count ?? 0;
                 dtb.Columns = tableDataItem.Properties.Find(x => x.Key == "columns").Value as List<object>;
                 if (TryGetProperty<string>("rect", tableDataItem.Properties, out var tableRectString) && TryGetRect(tableRectString, out SKRect? skRect))
                 {
                     dtb.TableRect = skRect;
                 }
-                // Without the key the default is 20 rows. A present value of 0 or less, or one
-                // that does not parse, leaves RowsPerPage at its initial value.
+                // Without the key, or with one that does not parse, the default is 20 rows. A
+                // present value of 0 or less leaves RowsPerPage at its initial value.
                 if (TryGetProperty<int>("rows-per-page", tableDataItem.Properties, out var rowsPerPageResult))
                 {
                     if (rowsPerPageResult > 0)
@@ -2151,21 +2148,22 @@ public class QXForm
             {
                 int pageCount = 1;
                 int maxPageCount = 1;
-                // Nothing is rendered without a primary table. The early return disposes the
-                // document without calling Close.
+                // Without a primary table the layout gets its single page.
                 QXDrawTableData tableOption = PrepareTableData(0);
-                if (tableOption == null)
+                if (tableOption != null)
                 {
-                    return;
+                    ParseTableVar(ref tableOption);
+                    if (tableOption.RowsPerPage > 0)
+                    {
+                        maxPageCount = Math.Max(1, (tableOption.TotalDataRows + tableOption.RowsPerPage - 1) / tableOption.RowsPerPage);
+                    }
                 }
-                ParseTableVar(ref tableOption);
                 await QXLog.AddLog("Prepare primary data");
                 int skipRows = 0;
                 bool isBreak = false;
                 bool endOfTable = false;
 
-                // maxPageCount stays 1, so the loop below produces exactly one page, and
-                // "page-count" is always 1.
+                // One page for every rows-per-page rows of the table.
                 AddOrUpdatePageData("page-count", maxPageCount);
                 AddOrUpdatePageData("print-datetime", DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"));
 
@@ -2220,7 +2218,7 @@ public class QXForm
                     }
                     pageCount++;
                 }
-                while (pageCount <= maxPageCount);
+                while (pageCount <= maxPageCount && !endOfTable);
                 document.Close();
             }
         }
@@ -2409,8 +2407,8 @@ public class QXForm
         }
     }
     /// <summary>
-    /// Draws every data row from the row template, not the current page slice. drawedRowCount
-    /// therefore counts all rows, and rows may run past the table rectangle.
+    /// Draws the current page slice of the data rows from the row template; drawedRowCount counts
+    /// the rows drawn.
     /// </summary>
     private void DrawTableData(ref SKCanvas canvas, QXDrawTableData option, ref int drawedRowCount)
     {
@@ -2434,7 +2432,7 @@ public class QXForm
             Typeface = SKTypeface.FromFamilyName(fontName, PageInfo.FontWeight, SKFontStyleWidth.Normal, SKFontStyleSlant.Upright)
         };
         float headerHeight = paint.FontSpacing + 8f;
-        if (option.DataRows == null || option.DataRows.Count == 0)
+        if (option.CurrentPageRows == null || option.CurrentPageRows.Count == 0)
         {
             return;
         }
@@ -2448,7 +2446,7 @@ public class QXForm
             // height is based on the font spacing plus 8.
             SKRect rectContent = new SKRect(option.TableRect.Value.Left + 4, option.TableRect.Value.Top, option.TableRect.Value.Right - 4, option.TableRect.Value.Top + headerHeight + 4);
             drawedRowCount = 0;
-            foreach (List<KeyValuePair<string, object>> item in option.DataRows)
+            foreach (List<KeyValuePair<string, object>> item in option.CurrentPageRows)
             {
                 float maxHeight = 0f;
                 SKPoint p = rectContent.Location;
