@@ -3,13 +3,16 @@ using System.Text.Json.Nodes;
 namespace CYTEVIO
 {
     /// <summary>
-    /// Searches the master table that the runtime data registers for the search id: a page of the
-    /// rows that are not cancelled, ordered by code.
+    /// Searches the master table that the runtime data registers for the search id (the caller
+    /// looks it up): a page of the rows that are not cancelled, ordered by code.
     /// </summary>
     public class QXMasterTableSearchWorker : QXSearchWorker
     {
-        public QXMasterTableSearchWorker()
+        private readonly string TableName;
+
+        public QXMasterTableSearchWorker(string tableName)
         {
+            TableName = tableName;
             DBServerType = QXVar.DefaultDBServer;
         }
 
@@ -17,11 +20,10 @@ namespace CYTEVIO
         {
             try
             {
-                string? tableName = QXAppsetting.RuntimeData.GetTableName(SearchResult.DataID);
                 using var qxdb = new QXDB();
-                SearchResult.TotalCount = await GetTotalCountAsync($"select count(*)::int from {tableName} where iscancel=0", null, qxdb);
+                SearchResult.TotalCount = await GetTotalCountAsync($"select count(*)::int from {TableName} where iscancel=0", null, qxdb);
                 var rows = new JsonArray();
-                var dr = await qxdb.GetDataReaderAsync($"select id,code,name from {tableName} where iscancel=0 order by code {LimitOffsetSQL}");
+                var dr = await qxdb.GetDataReaderAsync($"select id,code,name from {TableName} where iscancel=0 order by code {LimitOffsetSQL}");
                 while (await dr.ReadAsync())
                 {
                     rows.Add(new JsonObject

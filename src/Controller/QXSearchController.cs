@@ -18,7 +18,8 @@ namespace CYTEVIO.Controller
                 return MakeJsonResult.FailNoData("No search parameters provided.");
 
             string? searchID = QXLib.Extensions.QXJsonNode.ToString(parameter["searchid"]);
-            QXSearchWorker? searchWorker = string.IsNullOrEmpty(QXAppsetting.RuntimeData.GetTableName(searchID ?? "")) ? null : new QXMasterTableSearchWorker();
+            string? tableName = QXAppsetting.RuntimeData.GetTableName(searchID ?? "");
+            QXSearchWorker? searchWorker = string.IsNullOrEmpty(tableName) ? null : new QXMasterTableSearchWorker(tableName);
 
             if (searchWorker == null)
             {
