@@ -158,7 +158,7 @@ create table userlogbook (
     dataid varchar(100),
     worktype varchar(50),
     datakey bigint,
-    datacode varchar(50),
+    datacode varchar(256),
     userid varchar(450),
     username varchar(256),
     remark varchar(255)

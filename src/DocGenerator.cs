@@ -272,7 +272,7 @@ namespace CYTEVIO
 
 
             var targetDocumentNumber = new string('#', countNum);
-            auto_number = DocFormat.Replace("@", docGroup);
+            auto_number = DocFormat;
 
 
             //把自動編號 (#) 置換為新編號 (d8)
@@ -291,6 +291,7 @@ namespace CYTEVIO
                 auto_number = auto_number.Replace("MM", MM);
                 auto_number = auto_number.Replace("DD", DD);
             }
+            auto_number = auto_number.Replace("@", docGroup);
             // End DateTime
 
             auto_number = auto_number.Trim();

@@ -2055,7 +2055,7 @@ public class QXForm
                             }
                             else
                             {
-                                string extractedValue = dataSourceItem.Value?.ToString();
+                                string extractedValue = sql;
                                 if (!string.IsNullOrEmpty(extractedValue))
                                 {
                                     List<(string, object)> parameters = new List<(string, object)>();

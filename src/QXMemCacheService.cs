@@ -175,32 +175,28 @@ namespace CYTEVIO
             T? data = default;
 
             // 尝试从缓存获取数据
-            if (_cache.TryGetValue(key, out data) || data == null)
+            if (!_cache.TryGetValue(key, out data) || data == null)
             {
-                if (data == null)
+                // 准备更新缓存：通过委托获取最新数据并写入缓存
+                if (updateAction != null)
                 {
-                    // 准备更新缓存：通过委托获取最新数据并写入缓存
-                    if (updateAction != null)
-                    {
-                        data = await updateAction();
+                    data = await updateAction();
 
-                        // 配置缓存项选项（设置绝对过期时间;未提供时使用默认过期时间）
-                        if (absoluteExpirationRelativeToNow.HasValue)
-                        {
-                            _cache.Set(key, data, absoluteExpirationRelativeToNow.Value);
-                        }
-                        else
-                        {
-                            _cache.Set(key, data, TimeSpan.FromDays(36500)); // 默认缓存时间 36500 天
-                        }
+                    // 配置缓存项选项（设置绝对过期时间;未提供时使用默认过期时间）
+                    if (absoluteExpirationRelativeToNow.HasValue)
+                    {
+                        _cache.Set(key, data, absoluteExpirationRelativeToNow.Value);
                     }
-
-                    if (!_cache.TryGetValue(key, out data))
+                    else
                     {
-                        await QXLog.AddLogAsync($"Cache still not found for key: {key} after refresh.");
+                        _cache.Set(key, data, TimeSpan.FromDays(36500)); // 默认缓存时间 36500 天
                     }
                 }
 
+                if (!_cache.TryGetValue(key, out data))
+                {
+                    await QXLog.AddLogAsync($"Cache still not found for key: {key} after refresh.");
+                }
             }
             else
             {

@@ -60,7 +60,7 @@ public static class QXNormalizationUtil
         input = stripAccents ? RemoveDiacritics(input) : GetNormalizedString(input);
 
         // 3. Remove words using regex, with word boundaries, case-insensitive, and “whole word” only
-        string removalPattern = $@"\b({string.Join("|", BlacklistedWords.Select(Regex.Escape))})\b";
+        string removalPattern = $@"\b({string.Join("|", BlacklistedWords.Select(w => Regex.Escape(charRemovals.Aggregate(w, (s, ch) => s.Replace(ch, "")))))})\b";
         var output = Regex.Replace(input, removalPattern, "", RegexOptions.IgnoreCase);
 
         // 4. Remove all whitespace (e.g. left after removing words)

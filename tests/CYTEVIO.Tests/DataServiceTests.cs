@@ -31,7 +31,7 @@ public class DataServiceTests
     public void RunningDocNumberFollowsTheFormatAndTheHighestNumber()
     {
         Db.Reset();
-        Db.Exec("insert into docrunningformat (dataid, docgroup, docformat, orgunit) values ('Invoice', 'IV', '@YYMM####', ''), ('Invoice', 'BR', '@-YYMMDD-###', 'BR1')");
+        Db.Exec("insert into docrunningformat (dataid, docgroup, docformat, orgunit) values ('Invoice', 'IV', '@YYMM####', ''), ('Invoice', 'BR', '@-YYMMDD-###', 'BR1'), ('Invoice', 'DD', '@YYMM####', '')");
         using var app = new App();
         app.CreateClient();
         RegisterInvoice();
@@ -42,6 +42,7 @@ public class DataServiceTests
         Assert.Equal("IV26120008", generator.RunningDocNumber("Invoice", "IV", "2026-12-14", ""));
         Assert.Equal("IV26120021", generator.RunningDocNumber("Invoice", "IV", "2026-12-14", "IV26120020"));
         Assert.Equal("", generator.RunningDocNumber("Invoice", "XX", "2026-12-14", ""));
+        Assert.Equal("DD26120001", generator.RunningDocNumber("Invoice", "DD", "2026-12-14", ""));
 
         generator.DataID = "Invoice";
         Assert.Equal(1, generator.PrepareRunningDocNo("BR1"));
@@ -154,12 +155,12 @@ public class DataServiceTests
         await page.AddCancelLog("IV1", 7);
         await page.AddLog("IV1", 7, "print");
         await page.AddLog("", 7, "print");
-        await UserLogbook.AddLogAsync(new LogData { DataID = "auth", WorkType = new string('w', 70), UserName = "clerk" });
+        await UserLogbook.AddLogAsync(new LogData { DataID = "auth", WorkType = new string('w', 70), DataCode = new string('d', 60), UserName = "clerk" });
 
         Assert.Equal(5L, Db.Scalar("select count(*) from userlogbook where dataid = 'Invoice' and username = 'clerk' and userid is not null"));
         Assert.Equal("create,update,delete,cancel,print", Db.Scalar("select string_agg(worktype, ',' order by id) from userlogbook where dataid = 'Invoice'"));
         Assert.Equal(new object[] { 50, 255, -1L }, new[] { Db.Scalar("select length(datacode) from userlogbook where id = 1"), Db.Scalar("select length(remark) from userlogbook where id = 1"), Db.Scalar("select datakey from userlogbook where id = 1") });
-        Assert.Equal(50, Db.Scalar("select length(worktype) from userlogbook where dataid = 'auth'"));
+        Assert.Equal(new object[] { 50, 60 }, new[] { Db.Scalar("select length(worktype) from userlogbook where dataid = 'auth'"), Db.Scalar("select length(datacode) from userlogbook where dataid = 'auth'") });
     }
 
     private class InvoiceWorker : QXDocProcessWorker
@@ -256,5 +257,10 @@ public class DataServiceTests
         Assert.Equal("value 1", await QXCache.Get().GetAndSetAsync("rates", load));
         Assert.Equal("value 1", await QXCache.Get().GetAndSetAsync("rates", load));
         Assert.Equal(1, calls);
+        int runs = 0;
+        Func<Task<int>> answer = () => Task.FromResult(42 + runs++);
+        Assert.Equal(42, await QXCache.Get().GetAndSetAsync("n", answer));
+        Assert.Equal(42, await QXCache.Get().GetAndSetAsync("n", answer));
+        Assert.Equal(1, runs);
     }
 }

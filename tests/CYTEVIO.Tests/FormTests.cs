@@ -82,6 +82,7 @@ public class FormTests
         Assert.Contains("Customer Siam Traders on 14-12-2026", page);
         Assert.Matches(@"Steel beam\s+1,250.50", page);
         Assert.Matches(@"Bolts\s+99.00", page);
+        Assert.Contains("Parts on file: 2", page);
         Assert.DoesNotContain("Not mine", page);
     }
 }

@@ -76,6 +76,7 @@ public class HelperTests
         Assert.Equal("เอบีซี", QXNormalizationUtil.SanitizeInput(" บริษัท เอบีซี จำกัด (มหาชน) "));
         Assert.Equal("CafeABC", QXNormalizationUtil.SanitizeInput("Café A.B.C.", stripAccents: true));
         Assert.Equal("CaféABC", QXNormalizationUtil.SanitizeInput("Cafe\u0301 A.B.C."));
+        Assert.Equal(["ABC", "Somchai", "สมใจ"], new[] { "ABC CO.,LTD.", "Mr. Somchai", "หจก. สมใจ" }.Select(n => QXNormalizationUtil.SanitizeInput(n)));
         try
         {
             QXNormalizationUtil.AddBlacklistedWord("LTD");

@@ -1,0 +1,1 @@
+SELECT count(*) as partcount from forminvoiceline where invoiceid = {{@.id}}
