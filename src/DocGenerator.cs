@@ -88,9 +88,9 @@ namespace CYTEVIO
 
         public string RunningDocNumber(string dataID, string docGroup, string asDate, string beginDocNumber, QXDB? refqxdb = null)
         {
-            if (!string.IsNullOrEmpty(dataID) || string.IsNullOrEmpty(DataID) || string.Compare(DataID, dataID, true) == 0)
+            if (!string.IsNullOrEmpty(dataID) && (string.IsNullOrEmpty(DataID) || string.Compare(DataID, dataID, true) != 0))
             {
-                //reload
+                //reload for another data id; the same one keeps what PrepareRunningDocNo loaded
                 this.DataID = dataID;
                 PrepareValue = false;
             }
@@ -241,7 +241,8 @@ namespace CYTEVIO
                 catch (Exception ex)
                 {
                     QXLog.AddErrLog($"DocGenerator::RunningDocNumber()-->"+ex.Message);
-
+                    // Without the highest number the next one is unknown.
+                    return "";
                 }
             }
             else
@@ -328,14 +329,20 @@ namespace CYTEVIO
 
             if (dr != null)
             {
-                if (dr.HasRows)
+                try
                 {
-                    if (dr.Read())
+                    if (dr.HasRows)
                     {
-                        oldnumber = QXDBRow.GetFieldValueInt(ref dr, "max_docno");
+                        if (dr.Read())
+                        {
+                            oldnumber = QXDBRow.GetFieldValueInt(ref dr, "max_docno");
+                        }
                     }
                 }
-                dr.Close();
+                finally
+                {
+                    dr.Close();
+                }
             }
 
             return oldnumber;

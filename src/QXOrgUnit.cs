@@ -16,6 +16,8 @@ namespace CYTEVIO
 
     public class QXOrgUnitUserItem
     {
+        // The session's Identity cookie: a key for lookups, never sent out with the session list.
+        [System.Text.Json.Serialization.JsonIgnore]
         public string ApplicationID { get; set; } = "";
         public string? LoginName {  get; set; }
         public int OrgUnitID { get; set; } = -1;

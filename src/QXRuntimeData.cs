@@ -240,6 +240,7 @@ namespace CYTEVIO
                 catch (Exception ex)
                 {
                     QXLog.AddErrLog($"QXRuntimeData::LoadMasterTable()-->{ex.Message}");
+                    count = 0;
                 }
             }
             return count;

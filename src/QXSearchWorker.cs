@@ -62,18 +62,24 @@ namespace CYTEVIO
 		{
 			int totalCount = 0;
 			QXDB qxdb = qxdbParameter ?? new QXDB();
-			var dbr = await qxdb.GetDataReaderAsync(sql, sqlParameters);
-			if (dbr != null)
+			try
 			{
-				if (dbr.HasRows && await dbr.ReadAsync() && !dbr.IsDBNull(0))
+				await using var dbr = await qxdb.GetDataReaderAsync(sql, sqlParameters);
+				if (dbr != null)
 				{
-					totalCount = dbr.GetInt32(0);
+					if (dbr.HasRows && await dbr.ReadAsync() && !dbr.IsDBNull(0))
+					{
+						totalCount = dbr.GetInt32(0);
+					}
+					dbr.Close();
 				}
-				dbr.Close();
 			}
-			if (qxdbParameter == null)
+			finally
 			{
-				qxdb.Dispose();
+				if (qxdbParameter == null)
+				{
+					qxdb.Dispose();
+				}
 			}
 			return totalCount;
 		}

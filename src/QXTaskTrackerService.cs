@@ -57,11 +57,17 @@ namespace CYTEVIO
             (_, existingInfo) =>
             {
                 int newCount = existingInfo.ProcessedCount + processedCount;
+                // A new item, not the stored one changed in place, so that an update racing
+                // another fails its swap and runs again on the newer count.
                 // Clamped to [0, TotalProcessCount]; e.g. total 10, processed 8, delta +5 gives
                 // 10, delta -20 gives 0.
-                existingInfo.ProcessedCount = newCount > existingInfo.TotalProcessCount ? existingInfo.TotalProcessCount : newCount < 0 ? 0 : newCount;
-                existingInfo.LastUpdateTime = DateTime.UtcNow;
-                return existingInfo;
+                return new TaskPendingCountItem
+                {
+                    TaskId = existingInfo.TaskId,
+                    TotalProcessCount = existingInfo.TotalProcessCount,
+                    ProcessedCount = newCount > existingInfo.TotalProcessCount ? existingInfo.TotalProcessCount : newCount < 0 ? 0 : newCount,
+                    LastUpdateTime = DateTime.UtcNow
+                };
             });
         }
 

@@ -36,7 +36,8 @@ namespace CYTEVIO
             {
                 return ;
             }
-            string? logDbConnectionString = QXVar.SQLConnectionString;
+            // The log database that PrepareLogBook set, else the application's own.
+            string? logDbConnectionString = LogDB ?? QXVar.SQLConnectionString;
             ArgumentNullException.ThrowIfNull(logDbConnectionString, $"UserLogbook::{nameof(AddLogAsync)}()-->" + "{QXVar.SQLConnectionString} is null");
             // The table name is reloaded on every call, falling back to "UserLogbook", so
             // PrepareLogBook's value is overwritten here.

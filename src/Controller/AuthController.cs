@@ -40,8 +40,8 @@ public class AuthController(
             {
                 return MakeJsonResult.Fail("?");
             }
-            // Non-persistent cookie and no lockout on failed attempts.
-            var result = await signInManager.PasswordSignInAsync(login, password, false, false);
+            // Non-persistent cookie; failed attempts count towards Identity's lockout.
+            var result = await signInManager.PasswordSignInAsync(login, password, false, true);
             if (result.Succeeded)
             {
                 logger.LogInformation("User logged in.");

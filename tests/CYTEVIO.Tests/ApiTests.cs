@@ -26,6 +26,12 @@ public class ApiTests
         Assert.Equal("ok", (string?)JsonNode.Parse(await response.Content.ReadAsStringAsync())!["status"]);
         Assert.Contains(response.Headers.GetValues("Set-Cookie"), c => c.StartsWith(".AspNetCore.Identity.Application="));
         Assert.Equal(1, LogRows("login", "admin"));
+
+        // Five wrong passwords lock the account, so the right one fails too until the lockout ends.
+        for (int i = 0; i < 5; i++) await App.PostAsync(client, "/api/auth", new JsonObject { ["login"] = "clerk", ["password"] = "nope" });
+        var locked = await App.PostAsync(client, "/api/auth", new JsonObject { ["login"] = "clerk", ["password"] = App.ClerkPassword });
+        Db.Exec("update \"AspNetUsers\" set \"LockoutEnd\" = null, \"AccessFailedCount\" = 0 where \"UserName\" = 'clerk'");
+        Assert.Equal(wrong.ToJsonString(), locked.ToJsonString());
     }
 
     [Fact]
@@ -67,6 +73,7 @@ public class ApiTests
         Assert.Contains(selected.Headers.GetValues("Set-Cookie"), c => c.StartsWith("SelectedOrgUnit=HQ"));
         var sessions = (await App.GetAsync(admin, "/api/orgunit"))["userSessions"]!["sessionList"]!["values"]!.AsArray();
         Assert.Equal("HQ", (string?)Assert.Single(sessions)!["orgUnitCode"]);
+        Assert.False(sessions[0]!.AsObject().ContainsKey("applicationID"));
 
         await App.PostAsync(admin, "/api/orgunit/selected", new JsonObject { ["orgunit"] = "all" });
         sessions = (await App.GetAsync(admin, "/api/orgunit"))["userSessions"]!["sessionList"]!["values"]!.AsArray();

@@ -47,6 +47,13 @@ public class DataServiceTests
         generator.DataID = "Invoice";
         Assert.Equal(1, generator.PrepareRunningDocNo("BR1"));
         Assert.Equal("BR-261214-001", generator.RunningDocNumber("", "BR", "2026-12-14", ""));
+        // Naming the same data id keeps the org unit's formats.
+        Assert.Equal("BR-261214-001", generator.RunningDocNumber("Invoice", "BR", "2026-12-14", ""));
+        Assert.Equal(["BR"], generator.RunningDocGroup.Keys);
+
+        // A stored number that does not parse gives no number, not a restart at one.
+        Db.Exec("insert into invoice (docno) values ('IV2612X001')");
+        Assert.Equal("", new DocGenerator().RunningDocNumber("Invoice", "IV", "2026-12-14", ""));
     }
 
     [Fact]
@@ -161,6 +168,13 @@ public class DataServiceTests
         Assert.Equal("create,update,delete,cancel,print", Db.Scalar("select string_agg(worktype, ',' order by id) from userlogbook where dataid = 'Invoice'"));
         Assert.Equal(new object[] { 50, 255, -1L }, new[] { Db.Scalar("select length(datacode) from userlogbook where id = 1"), Db.Scalar("select length(remark) from userlogbook where id = 1"), Db.Scalar("select datakey from userlogbook where id = 1") });
         Assert.Equal(new object[] { 50, 60 }, new[] { Db.Scalar("select length(worktype) from userlogbook where dataid = 'auth'"), Db.Scalar("select length(datacode) from userlogbook where dataid = 'auth'") });
+
+        // A log database that PrepareLogBook names takes the entries: here a schema of its own.
+        Db.Exec("create schema if not exists logdb; create table if not exists logdb.userlogbook (like public.userlogbook including all); truncate logdb.userlogbook");
+        UserLogbook.PrepareLogBook(Db.ConnectionString + ";Search Path=logdb", Db.ConnectionString);
+        try { await UserLogbook.AddLogAsync(new LogData { DataID = "auth", WorkType = "login", UserName = "apart" }); }
+        finally { UserLogbook.LogDB = null; }
+        Assert.Equal(new object[] { 1L, 0L }, new[] { Db.Scalar("select count(*) from logdb.userlogbook"), Db.Scalar("select count(*) from public.userlogbook where username = 'apart'") });
     }
 
     private class InvoiceWorker : QXDocProcessWorker
@@ -238,6 +252,11 @@ public class DataServiceTests
         Assert.Equal(["t1"], tracker.TaskPendingInfos.Select(t => t.TaskId));
         Assert.True(tracker.RemoveTask("t1") && tracker.RemovePendingCount("t1"));
         Assert.Null(tracker.GetTask("t1"));
+
+        // Progress reported from many threads at once loses no step.
+        tracker.CreatePendingCount("many", 20000);
+        Parallel.For(0, 20000, _ => tracker.UpdateProcessCount("many", 1));
+        Assert.Equal(20000, tracker.GetPendingCount("many")!.ProcessedCount);
     }
 
     [Fact]
