@@ -13,7 +13,7 @@ namespace CYTEVIO {
         public static async Task<JsonObject?> PostAsync(string url, JsonObject jsonPostData, string token)
         {
             var data = jsonPostData.ToString();
-            HttpClient httpClient = new HttpClient();
+            using HttpClient httpClient = new HttpClient();
             // The bearer header is only added for a non-empty token, so an empty token sends an
             // anonymous request.
             if(!string.IsNullOrEmpty(token))
@@ -22,7 +22,7 @@ namespace CYTEVIO {
                     new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             }    
 
-            var response = await httpClient.PostAsync(
+            using var response = await httpClient.PostAsync(
                 url, new StringContent(data, Encoding.UTF8, "application/json"));
 
             var postResponse = await response.Content.ReadAsStringAsync();
@@ -37,7 +37,7 @@ namespace CYTEVIO {
         /// </summary>
         public static async Task<JsonObject?> GetAsync(string url, string token)
         {
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             client.DefaultRequestHeaders.Accept.Add(
                 new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
             if(!string.IsNullOrEmpty(token))
@@ -46,7 +46,7 @@ namespace CYTEVIO {
                     new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             }    
          
-            var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
+            using var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
             var postResponse = await response.Content.ReadAsStringAsync();
             return string.IsNullOrEmpty(postResponse) ? null : (JsonObject?)JsonNode.Parse(postResponse);
         }

@@ -66,7 +66,8 @@ namespace CYTEVIO
 
             switch (extension.ToLower())
             {
-                case ".jpg": return SKEncodedImageFormat.Jpeg;
+                case ".jpg":
+                case ".jpeg": return SKEncodedImageFormat.Jpeg;
                 case ".png": return SKEncodedImageFormat.Png;
                 case ".webp": return SKEncodedImageFormat.Webp;
                 default: return SKEncodedImageFormat.Webp;
@@ -113,10 +114,10 @@ namespace CYTEVIO
                                     newWidth = (decodeBitmap.Width * Option.Height) / decodeBitmap.Height;
                                 }
 
-                                SKBitmap sizeResized = decodeBitmap.Resize(new SKImageInfo(newWidth, newHeight), SKFilterQuality.Medium);
-                                SKImage imageResized = SKImage.FromBitmap(sizeResized);
+                                using SKBitmap sizeResized = decodeBitmap.Resize(new SKImageInfo(newWidth, newHeight), SKFilterQuality.Medium);
+                                using SKImage imageResized = SKImage.FromBitmap(sizeResized);
                                 // Quality 80 is passed for every format; PNG ignores it.
-                                SKData saveResizeFileData = imageResized.Encode(imageFormat, 80);
+                                using SKData saveResizeFileData = imageResized.Encode(imageFormat, 80);
 
                                 if (File.Exists(Option.OutputFileName))
                                 {
@@ -147,9 +148,9 @@ namespace CYTEVIO
                                     newWidth = (decodeBitmap.Width*200) / decodeBitmap.Height;
                                 }
 
-                                SKBitmap thumbnailResized = decodeBitmap.Resize(new SKImageInfo(newWidth,newHeight), SKFilterQuality.Medium);
-                                SKImage thumbnailImageResized = SKImage.FromBitmap(thumbnailResized);
-                                SKData thumbnailNewData = thumbnailImageResized.Encode(imageFormat, 80);
+                                using SKBitmap thumbnailResized = decodeBitmap.Resize(new SKImageInfo(newWidth,newHeight), SKFilterQuality.Medium);
+                                using SKImage thumbnailImageResized = SKImage.FromBitmap(thumbnailResized);
+                                using SKData thumbnailNewData = thumbnailImageResized.Encode(imageFormat, 80);
                                 if (File.Exists(Option.ThumbnailFileName))
                                 {
                                     File.Delete(Option.ThumbnailFileName);
