@@ -179,8 +179,9 @@ public class QXForm
         {
             return;
         }
-        // Creation and modified times are the load time, not taken from the file.
-        SKDocumentPdfMetadata info = default;
+        // Starts from the library's defaults (raster DPI, encoding quality). Creation and modified
+        // times are the load time, not taken from the file.
+        SKDocumentPdfMetadata info = SKDocumentPdfMetadata.Default;
         info.Creation = DateTime.Now;
         info.Modified = DateTime.Now;
         foreach (JsonProperty item in jsonElement.EnumerateObject())
@@ -606,9 +607,8 @@ public class QXForm
                 // CreateFormItem returns null for types without a case there (other than None
                 // and Comment), which would make the next line throw.
                 QXFormItem formItem2 = CreateFormItem(formItemType);
-                // text is initialised to "" and never set to null by GetString here, so the
-                // generated "item-N" name is effectively unused.
-                formItem2.Name = text ?? $"item-{++num}";
+                // An item without a name gets a generated "item-N" one.
+                formItem2.Name = string.IsNullOrEmpty(text) ? $"item-{++num}" : text;
                 formItem2.ZOrder = isBackground ? QXFormZOrder.Background : QXFormZOrder.Foreground;
                 formItem2.Type = formItemType;
                 formItem2.Properties = list;
@@ -2047,10 +2047,9 @@ public class QXForm
                                 {
                                     await QXLog.AddLogAsync("Loaded primary data source");
                                     AddOrUpdatePageData(docData);
-                                    // Add throws when the name is already present, for example
-                                    // from an import or a second run. The exception is caught
-                                    // below and stops the remaining sources.
-                                    FormDataSource.Add(dataSourceName, docData);
+                                    // Replaces a source of the same name, for example from an
+                                    // import or a second run.
+                                    AddOrUpdateDataSource(dataSourceName, docData);
                                 }
                             }
                             else
@@ -2079,12 +2078,16 @@ public class QXForm
                                                     string paramName = ToSQLVariable(varNameOnly);
                                                     extractedValue = extractedValue.Replace(match.Value, "@" + paramName);
                                                     JsonValue jsonValue = value as JsonValue;
-                                                    // value must be a JsonValue. Other page values make
-                                                    // jsonValue null and throw. Numbers are bound as
-                                                    // int, so fractional values fail GetValue<int>.
-                                                    if(jsonValue.GetValueKind() == JsonValueKind.Number)
+                                                    // A missing value is bound as null, and a page value
+                                                    // that is not a JsonValue as its text. Whole numbers
+                                                    // are bound as int, others as decimal.
+                                                    if (jsonValue == null)
                                                     {
-                                                        parameters.Add((paramName, jsonValue.GetValue<int>()));
+                                                        parameters.Add((paramName, value?.ToString()));
+                                                    }
+                                                    else if(jsonValue.GetValueKind() == JsonValueKind.Number)
+                                                    {
+                                                        parameters.Add((paramName, jsonValue.TryGetValue(out int intValue) ? intValue : (object)jsonValue.GetValue<decimal>()));
                                                     }
                                                     else
                                                     {
@@ -2107,7 +2110,7 @@ public class QXForm
                                         if (docData != null)
                                         {
                                             await QXLog.AddLogAsync("Loaded " + dataSourceName);
-                                            FormDataSource.Add(dataSourceName, docData);
+                                            AddOrUpdateDataSource(dataSourceName, docData);
                                         }
                                     }
                                 }
@@ -2138,9 +2141,10 @@ public class QXForm
             ArgumentNullException.ThrowIfNull(fileName, nameof(fileName));
             ArgumentNullException.ThrowIfNull(MetaData, nameof(MetaData));
             ArgumentNullException.ThrowIfNull(PageInfo, nameof(PageInfo));
-            if (IsPrimaryDataSource)
+            // A data source that fails stops the PDF rather than printing it without its data.
+            if (IsPrimaryDataSource && !await PrepareDataSourceAsync())
             {
-                await PrepareDataSourceAsync();
+                throw new Exception("Data sources could not be prepared");
             }
             await ParseFormVarAsync();
             

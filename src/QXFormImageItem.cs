@@ -14,11 +14,11 @@ namespace CYTEVIO
         {
             try
             {
-                var httpClient = new HttpClient();
-                Stream? stream = await httpClient.GetStreamAsync(url);
+                using var httpClient = new HttpClient();
+                using Stream? stream = await httpClient.GetStreamAsync(url);
                 if (stream != null)
                 {
-                    MemoryStream memStream = new MemoryStream();
+                    using MemoryStream memStream = new MemoryStream();
                     await stream.CopyToAsync(memStream);
                     memStream.Seek(0, SeekOrigin.Begin);
 
@@ -60,7 +60,7 @@ namespace CYTEVIO
                         var task = GetHttpBitmapAsync(imageUrl);
                         task.Wait();
 
-                        SKBitmap? image = task.Result;
+                        using SKBitmap? image = task.Result;
                         if (image != null)
                         {
                             QXLog.AddLog($"Image size {image.Width}x{image.Height}" + imageUrl).Wait();
@@ -92,8 +92,8 @@ namespace CYTEVIO
 
                     try
                     {
-                        SKBitmap bmp = SKBitmap.Decode(imageUrl);
-                        QXLog.AddLog($"Image size {bmp.Width}x{bmp.Height}" + imageUrl).Wait();
+                        using SKBitmap bmp = SKBitmap.Decode(imageUrl);
+                        QXLog.AddLog($"Image size {bmp?.Width}x{bmp?.Height}" + imageUrl).Wait();
 
                         if (bmp != null)
                         {
@@ -125,7 +125,7 @@ namespace CYTEVIO
                     encodedRaw = Convert.FromBase64String(raw);
                     if (encodedRaw != null)
                     {
-                        SKBitmap image = SKBitmap.Decode(encodedRaw);
+                        using SKBitmap image = SKBitmap.Decode(encodedRaw);
                         if (image != null)
                         {
                             SKPoint? point;

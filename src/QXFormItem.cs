@@ -39,6 +39,7 @@ namespace CYTEVIO
             switch (extension.ToLower())
             {
                 case ".jpg":
+                case ".jpeg":
                     format = SKEncodedImageFormat.Jpeg;
                     break;
                 case ".png":

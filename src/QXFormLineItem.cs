@@ -17,7 +17,7 @@ namespace CYTEVIO
                 throw new Exception("path not found in properties");
             }
 
-            SKPaint newPaint = paint.Clone();
+            using SKPaint newPaint = paint.Clone();
             string? ws = GetPropertyString("width");
             float width = -1;
             if (!string.IsNullOrEmpty(ws))

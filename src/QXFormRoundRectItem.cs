@@ -28,7 +28,7 @@ namespace CYTEVIO
                 lineWidth = FormParent!.PageInfo.BorderWidth;
             }
 
-            SKPaint newPaint = paint.Clone();
+            using SKPaint newPaint = paint.Clone();
             newPaint.Style = QXForm.GetPropertyValue<bool>("fill", Properties) ? SKPaintStyle.Fill : SKPaintStyle.Stroke;
 
             if (lineWidth > 0 || newPaint.Style == SKPaintStyle.Fill)

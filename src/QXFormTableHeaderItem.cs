@@ -169,6 +169,8 @@ namespace CYTEVIO
                 }
 
             }
+            newPaint.Dispose();
+            textPaint.Dispose();
         }
 
         void DrawHeaderText(

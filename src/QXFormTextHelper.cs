@@ -52,7 +52,9 @@ namespace CYTEVIO
         {
             float width = paint.MeasureText(text);
             float height = paint.TextSize;
+            // The baseline sits one text size below the top, so the text stands inside the rect.
             SKPoint point = rect.Location;
+            point.Offset(0, height);
 
             switch (align)
             {

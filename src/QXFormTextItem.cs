@@ -90,7 +90,7 @@ namespace CYTEVIO
                 newPaint.IsAntialias = true;
                 newPaint.Style = SKPaintStyle.Fill;
 
-                float textWidth = newPaint.MeasureText(text);
+                float textWidth = newPaint.MeasureText(text ?? "");
                 SKRect rc = new SKRect(p.X, p.Y, p.X + (textWidth + 50), p.Y + newPaint.FontSpacing);
 
                 QXFormTextHelper.DrawTextBlock(ref canvas, ref newPaint, text!, rc, align);

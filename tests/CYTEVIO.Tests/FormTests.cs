@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using SkiaSharp;
 
 namespace CYTEVIO.Tests;
 
@@ -7,24 +8,27 @@ public class FormTests
     private static readonly string Forms = Path.Combine(AppContext.BaseDirectory, "Data", "forms");
 
     /// <summary>
-    /// The PDF's text, one entry a page, as pdftotext reads it.
+    /// What a poppler tool prints for the PDF.
     /// </summary>
-    private static string[] PdfPages(string file)
+    private static string Poppler(string tool, params string[] args)
     {
-        var run = Process.Start(new ProcessStartInfo("pdftotext", ["-layout", file, "-"]) { RedirectStandardOutput = true })!;
+        var run = Process.Start(new ProcessStartInfo(tool, args) { RedirectStandardOutput = true })!;
         string text = run.StandardOutput.ReadToEnd();
         run.WaitForExit();
-        return text.TrimEnd('\f').Split('\f');
+        return text;
     }
 
-    private static async Task<string[]> PrintAsync(string layout, Action<QXForm>? pageData = null)
+    /// <summary>
+    /// The PDF's text, one entry a page, as pdftotext reads it.
+    /// </summary>
+    private static async Task<string[]> PrintAsync(string layout, Action<QXForm>? pageData = null, string? pdf = null)
     {
         var form = new QXForm(Path.Combine(Forms, layout));
         await form.LoadFormDataAsync();
         pageData?.Invoke(form);
-        string pdf = Path.Combine(Directory.CreateTempSubdirectory().FullName, "out.pdf");
+        pdf ??= Path.Combine(Directory.CreateTempSubdirectory().FullName, "out.pdf");
         await form.CreatePdfAsync(pdf);
-        return PdfPages(pdf);
+        return Poppler("pdftotext", "-layout", pdf, "-").TrimEnd('\f').Split('\f');
     }
 
     [Fact]
@@ -35,7 +39,8 @@ public class FormTests
         Assert.Equal(595, (int)form.PageInfo.Size!.Value.Width);
         Assert.Equal(841, (int)form.PageInfo.Size!.Value.Height);
 
-        var pages = await PrintAsync("invoice.json");
+        string pdf = Path.Combine(Directory.CreateTempSubdirectory().FullName, "out.pdf");
+        var pages = await PrintAsync("invoice.json", pdf: pdf);
         Assert.Equal(3, pages.Length);
         Assert.All(pages, p => Assert.Contains("Cytevio Ltd", p));
         Assert.All(pages, p => Assert.Matches(@"No\s+Item\s+Amount", p));
@@ -50,9 +55,28 @@ public class FormTests
         Assert.DoesNotContain("Item 40", pages[2]);
         Assert.Contains("page 1 of 3", pages[0]);
         Assert.Contains("page 3 of 3", pages[2]);
+        // The logo keeps the library's default encoding, lossless, not JPEG at quality 0.
+        Assert.DoesNotContain("jpeg", Poppler("pdfimages", "-list", pdf));
+        Assert.Contains(" image ", Poppler("pdfimages", "-list", pdf));
 
         var plain = await PrintAsync("base.json");
         Assert.Contains("Cytevio Ltd", Assert.Single(plain));
+    }
+
+    [Fact]
+    public void TextStandsInItsRectAndJpegFilesKeepTheirFormat()
+    {
+        using var bitmap = new SKBitmap(200, 100);
+        var canvas = new SKCanvas(bitmap);
+        canvas.Clear(SKColors.White);
+        var paint = new SKPaint { Color = SKColors.Black, TextSize = 20 };
+        QXFormTextHelper.DrawTextInRect(ref canvas, ref paint, "HH", new SKRect(10, 40, 190, 80), QXFormTextAlign.Left);
+        canvas.Flush();
+        bool Inked(int top, int bottom) => Enumerable.Range(top, bottom - top).Any(y => Enumerable.Range(0, 200).Any(x => bitmap.GetPixel(x, y) != SKColors.White));
+        Assert.False(Inked(0, 40));
+        Assert.True(Inked(40, 80));
+
+        Assert.Equal(SKEncodedImageFormat.Jpeg, new QXFormImageItem().GetEncodedImageFormat("logo.jpeg"));
     }
 
     [Fact]
@@ -83,6 +107,10 @@ public class FormTests
         Assert.Matches(@"Steel beam\s+1,250.50", page);
         Assert.Matches(@"Bolts\s+99.00", page);
         Assert.Contains("Parts on file: 2", page);
+        Assert.Contains("Dearest: Steel beam", page);
         Assert.DoesNotContain("Not mine", page);
+
+        // A source that fails stops the PDF.
+        await Assert.ThrowsAsync<Exception>(() => PrintAsync("broken-db.json", form => form.AddOrUpdatePageData("docno", "IV-42")));
     }
 }
