@@ -56,8 +56,9 @@ public class FormTests
         Assert.Contains("page 1 of 3", pages[0]);
         Assert.Contains("page 3 of 3", pages[2]);
         // The logo keeps the library's default encoding, lossless, not JPEG at quality 0.
-        Assert.DoesNotContain("jpeg", Poppler("pdfimages", "-list", pdf));
-        Assert.Contains(" image ", Poppler("pdfimages", "-list", pdf));
+        string images = Poppler("pdfimages", "-list", pdf);
+        Assert.DoesNotContain("jpeg", images);
+        Assert.Contains(" image ", images);
 
         var plain = await PrintAsync("base.json");
         Assert.Contains("Cytevio Ltd", Assert.Single(plain));
