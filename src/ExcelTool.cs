@@ -22,7 +22,7 @@ namespace CYTEVIO
             char charNumber ='\0';
             if (nColumn <= 25)
             {
-                charNumber = ABCText[(int)(nColumn)];
+                charNumber = ABCText[nColumn];
             }
             return charNumber;
         }

@@ -1225,7 +1225,7 @@ public class QXForm
             // log it per item.
             DataTable dt = new DataTable();
             var result = dt.Compute(expression, null);
-            value = (float)Convert.ToSingle(result);
+            value = Convert.ToSingle(result);
             return true;
         }
         if (FormPageData == null)

@@ -513,7 +513,7 @@ namespace CYTEVIO
                     // IMasterTableItem type; the catch then logs the error and returns null.
                     foreach (MasterTableItem item in masterlist)
                     {
-                        items.Add(new SelectListItem { Value = item.Code, Text = item.Code + " : " + (string)item.Name });
+                        items.Add(new SelectListItem { Value = item.Code, Text = item.Code + " : " + item.Name });
                     }
                 }
             }
