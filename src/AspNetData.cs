@@ -136,7 +136,7 @@ public class AspNetUserAuthorizationCrudHandler : AuthorizationHandler<Operation
 
         string userId;
 
-        if (context.User.IsInRole("System") || context.User.IsInRole("Admin"))
+        if (context.User.IsInRole(QXUserRole.System) || context.User.IsInRole(QXUserRole.Admin))
         {
             context.Succeed(requirement);
             return Task.CompletedTask;

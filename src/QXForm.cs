@@ -2448,7 +2448,7 @@ public class QXForm
         {
             // Cells are inset 4 points from the table's left and right edges. The first row's
             // height is based on the font spacing plus 8.
-            SKRect rectContent = new SKRect(option.TableRect.Value.Left + 4, option.TableRect.Value.Top, option.TableRect.Value.Right - 4, option.TableRect.Value.Top + headerHeight + 4);
+            SKRect rectContent = new SKRect(option.TableRect.Value.Left + GAP, option.TableRect.Value.Top, option.TableRect.Value.Right - GAP, option.TableRect.Value.Top + headerHeight + GAP);
             drawedRowCount = 0;
             foreach (List<KeyValuePair<string, object>> item in option.CurrentPageRows)
             {
@@ -2500,14 +2500,14 @@ public class QXForm
                         if (!string.IsNullOrEmpty(textResult))
                         {
                             // Text width is reduced by 8 points of padding per cell.
-                            SKRect txtRect = QXFormTextHelper.DrawTextBlock(ref canvas, ref paint, textResult, new SKRect(p1.X, p1.Y, p1.X + width - 4 - 4, p1.Y + headerHeight), QXFormTextAlignConvertor.FromString(strDataAlignment));
+                            SKRect txtRect = QXFormTextHelper.DrawTextBlock(ref canvas, ref paint, textResult, new SKRect(p1.X, p1.Y, p1.X + width - GAP - GAP, p1.Y + headerHeight), QXFormTextAlignConvertor.FromString(strDataAlignment));
                             if (txtRect.Height > maxHeight)
                                 maxHeight = txtRect.Height;
                         }
                     }
                 }
                 drawedRowCount++;
-                rectContent.Offset(0, maxHeight + 4);
+                rectContent.Offset(0, maxHeight + GAP);
                 // Each following row starts maxHeight plus 4 below the previous one, and maxHeight
                 // becomes the next row's box height. A row of all-empty cells has maxHeight 0, so
                 // the next row overlaps it except for the 4-point gap.
@@ -2543,7 +2543,7 @@ public class QXForm
         }
         try
         {
-            SKRect rectContent = new SKRect(option.TableRect.Value.Left + 4, option.TableRect.Value.Top, option.TableRect.Value.Right - 4, option.TableRect.Value.Top + headerHeight + 4);
+            SKRect rectContent = new SKRect(option.TableRect.Value.Left + GAP, option.TableRect.Value.Top, option.TableRect.Value.Right - GAP, option.TableRect.Value.Top + headerHeight + GAP);
             drawedRowCount = 0;
             foreach (List<KeyValuePair<string, object>> item in option.CurrentPageRows)
             {
@@ -2564,13 +2564,13 @@ public class QXForm
                     }
                     if (!string.IsNullOrEmpty(textResult))
                     {
-                        SKRect txtRect = QXFormTextHelper.DrawTextBlock(ref canvas, ref paint, textResult, new SKRect(p1.X, p1.Y, p1.X + width - 4, p1.Y + headerHeight), QXFormTextAlignConvertor.FromString(strDataAlignment));
+                        SKRect txtRect = QXFormTextHelper.DrawTextBlock(ref canvas, ref paint, textResult, new SKRect(p1.X, p1.Y, p1.X + width - GAP, p1.Y + headerHeight), QXFormTextAlignConvertor.FromString(strDataAlignment));
                         if (txtRect.Height > maxHeight)
                             maxHeight = txtRect.Height;
                     }
                 }
                 drawedRowCount++;
-                rectContent.Offset(0, maxHeight + 4);
+                rectContent.Offset(0, maxHeight + GAP);
                 headerHeight = maxHeight;
             }
         }

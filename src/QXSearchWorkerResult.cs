@@ -43,7 +43,7 @@ namespace CYTEVIO
         /// <summary>
         /// 一页允许的最大数量
         /// </summary>
-        public int PageSize { get; set; } = 10;
+        public int PageSize { get; set; } = QXSearchWorker.DefPageSize;
         /// <summary>
         /// 数据
         /// </summary>

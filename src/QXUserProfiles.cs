@@ -41,13 +41,13 @@ namespace CYTEVIO
                 return false;
             }
             // 检查是否为 Admin 角色
-            bool isAdmin = await QXAppsetting.UserManager.IsInRoleAsync(user, "Admin");
+            bool isAdmin = await QXAppsetting.UserManager.IsInRoleAsync(user, QXUserRole.Admin);
             if (isAdmin)
             {
                 return true;
             }
             // 检查是否为 System 角色
-            bool isSystem = await QXAppsetting.UserManager.IsInRoleAsync(user, "System");
+            bool isSystem = await QXAppsetting.UserManager.IsInRoleAsync(user, QXUserRole.System);
             if (isSystem)
             {
                 return true;

@@ -41,7 +41,7 @@ namespace CYTEVIO.Controller
                 ["dataid"] = result.DataID,
                 ["totalcount"] = result?.TotalCount ?? 0,
                 ["pagecount"] = result?.PageCount ?? 0,
-                ["pagesize"] = result?.PageSize ?? 10,
+                ["pagesize"] = result?.PageSize ?? QXSearchWorker.DefPageSize,
                 ["pageindex"] = result?.PageIndex ?? 0,
                 ["values"] = result?.Values
             };
