@@ -1,5 +1,0 @@
-using System.Collections.Concurrent;
-
-namespace CYTEVIO
-{
-}
