@@ -352,33 +352,33 @@ public class QXForm
             PaperSize = "A4",
             Size = GetSizeFromMM(210f, 297f)
         };
-        jsonElement.TryGetProperty("size", out JsonElement value);
-        if (HasValue(value))
+        jsonElement.TryGetProperty("size", out JsonElement size);
+        if (HasValue(size))
         {
-            PageInfo.PaperSize = value.GetString();
+            PageInfo.PaperSize = size.GetString();
             // SetPageSize(QXFormPage) reads both Orientation and PaperSize. Because it runs again
             // after orientation is read, orientation set after size still applies.
             SetPageSize(PageInfo);
         }
 
-        jsonElement.TryGetProperty("orientation", out JsonElement value2);
-        if (HasValue(value2))
+        jsonElement.TryGetProperty("orientation", out JsonElement orientation);
+        if (HasValue(orientation))
         {
-            PageInfo.Orientation = value2.GetString();
+            PageInfo.Orientation = orientation.GetString();
             SetPageSize(PageInfo);
         }
 
-        jsonElement.TryGetProperty("size-custom", out JsonElement value3);
-        if (HasValue(value3))
+        jsonElement.TryGetProperty("size-custom", out JsonElement sizeCustom);
+        if (HasValue(sizeCustom))
         {
-            string str = value3.GetString();
-            if (!string.IsNullOrEmpty(str))
+            string customSize = sizeCustom.GetString();
+            if (!string.IsNullOrEmpty(customSize))
             {
                 // The "mm" form is tried first. The plain-number pattern below also matches
                 // "120mm,80mm", so both branches set the same size. Either way the numbers are
                 // taken as millimetres.
                 Regex regexMm = new Regex(@"(\d+\.?\d*)mm,(\d+\.?\d*)mm", RegexOptions.IgnoreCase);
-                Match matchMm = regexMm.Match(str);
+                Match matchMm = regexMm.Match(customSize);
                 if (matchMm.Success)
                 {
                     string w = matchMm.Groups[1].Value;
@@ -386,7 +386,7 @@ public class QXForm
                     SetPageSize(float.Parse(w), float.Parse(h));
                 }
                 Regex regex = new Regex(@"(\d+\.?\d*),(\d+\.?\d*)", RegexOptions.IgnoreCase);
-                Match match = regex.Match(str);
+                Match match = regex.Match(customSize);
                 if (match.Success)
                 {
                     string w = match.Groups[1].Value;
@@ -396,64 +396,64 @@ public class QXForm
             }
         }
         // font-size must be a JSON integer; a fractional number makes GetInt32 throw.
-        if (jsonElement.TryGetProperty("font-size", out JsonElement value4) && HasValue(value4))
+        if (jsonElement.TryGetProperty("font-size", out JsonElement fontSize) && HasValue(fontSize))
         {
-            PageInfo.FontSize = value4.GetInt32();
+            PageInfo.FontSize = fontSize.GetInt32();
         }
 
-        if (jsonElement.TryGetProperty("font-weight", out JsonElement value5) && HasValue(value5))
+        if (jsonElement.TryGetProperty("font-weight", out JsonElement fontWeight) && HasValue(fontWeight))
         {
-            string? text = value5.GetString();
-            PageInfo.FontWeight = ((text.ToLower() == "bold") ? SKFontStyleWeight.Bold : SKFontStyleWeight.Normal);
+            string? weight = fontWeight.GetString();
+            PageInfo.FontWeight = ((weight.ToLower() == "bold") ? SKFontStyleWeight.Bold : SKFontStyleWeight.Normal);
         }
 
-        // Repeats the font-size assignment. value4 is default(Undefined) when the key is absent,
+        // Repeats the font-size assignment. fontSize is default(Undefined) when the key is absent,
         // so HasValue makes this a no-op in that case.
-        if (HasValue(value4))
+        if (HasValue(fontSize))
         {
-            PageInfo.FontSize = value4.GetInt32();
+            PageInfo.FontSize = fontSize.GetInt32();
         }
 
-        if (jsonElement.TryGetProperty("font-name", out JsonElement value6) && HasValue(value6))
+        if (jsonElement.TryGetProperty("font-name", out JsonElement fontName) && HasValue(fontName))
         {
-            PageInfo.FontName = value6.GetString();
+            PageInfo.FontName = fontName.GetString();
         }
 
-        if (jsonElement.TryGetProperty("border-width", out JsonElement value7) && HasValue(value7))
+        if (jsonElement.TryGetProperty("border-width", out JsonElement borderWidth) && HasValue(borderWidth))
         {
             // Only positive integer widths replace the default border width.
-            float num = value7.GetInt32();
-            if (num > 0f)
+            float width = borderWidth.GetInt32();
+            if (width > 0f)
             {
-                PageInfo.BorderWidth = num;
+                PageInfo.BorderWidth = width;
             }
         }
 
-        if (jsonElement.TryGetProperty("border-color", out JsonElement value8) && HasValue(value8))
+        if (jsonElement.TryGetProperty("border-color", out JsonElement borderColor) && HasValue(borderColor))
         {
-            string str2 = value8.GetString();
+            string color = borderColor.GetString();
             // "black" and "solid" are skipped, which leaves the existing defaults in place.
-            if (!string.IsNullOrEmpty(str2) && !str2.Equals("black", StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrEmpty(color) && !color.Equals("black", StringComparison.OrdinalIgnoreCase))
             {
-                PageInfo.BorderColor = QXFormColor.Parse(str2);
+                PageInfo.BorderColor = QXFormColor.Parse(color);
             }
         }
 
-        if (jsonElement.TryGetProperty("border-style", out JsonElement value9) && HasValue(value9))
+        if (jsonElement.TryGetProperty("border-style", out JsonElement borderStyle) && HasValue(borderStyle))
         {
-            string str3 = value9.GetString();
-            if (!string.IsNullOrEmpty(str3) && !str3.Equals("solid", StringComparison.OrdinalIgnoreCase))
+            string style = borderStyle.GetString();
+            if (!string.IsNullOrEmpty(style) && !style.Equals("solid", StringComparison.OrdinalIgnoreCase))
             {
-                PageInfo.BorderEffect = QXFormLineStyle.FromString(str3);
+                PageInfo.BorderEffect = QXFormLineStyle.FromString(style);
             }
         }
 
-        if (jsonElement.TryGetProperty("unit", out JsonElement value10) && HasValue(value10))
+        if (jsonElement.TryGetProperty("unit", out JsonElement unit) && HasValue(unit))
         {
-            string text2 = value10.GetString().ToLower();
-            if (text2 == "mm" || text2 == "px")
+            string unitName = unit.GetString().ToLower();
+            if (unitName == "mm" || unitName == "px")
             {
-                PageInfo.DefaultUnit = text2;
+                PageInfo.DefaultUnit = unitName;
             }
         }
         // Every page key, including the ones parsed above, is also stored raw under the "page"
@@ -484,12 +484,12 @@ public class QXForm
     private List<object> ReadJsonArray(JsonElement jsonElement)
     {
         List<object> list = new List<object>();
-        foreach (JsonElement item2 in jsonElement.EnumerateArray())
+        foreach (JsonElement element in jsonElement.EnumerateArray())
         {
-            if (HasValue(item2) && item2.ValueKind == JsonValueKind.Object)
+            if (HasValue(element) && element.ValueKind == JsonValueKind.Object)
             {
                 List<KeyValuePair<string, object>> values = new List<KeyValuePair<string, object>>();
-                foreach (JsonProperty columnItem in item2.EnumerateObject())
+                foreach (JsonProperty columnItem in element.EnumerateObject())
                 {
                     if (columnItem.Name.StartsWith("//")) continue;
                     if (values.Any(p => p.Key == columnItem.Name))
@@ -546,7 +546,7 @@ public class QXForm
     {
         // Shared counter for generated names across both background and foreground calls is not
         // kept; it restarts per call.
-        int num = 0;
+        int unnamedCount = 0;
         foreach (JsonElement item in jsonElement.EnumerateArray())
         {
             if (!HasValue(item))
@@ -555,17 +555,17 @@ public class QXForm
             }
             bool visible = true;
 
-            if (item.ValueKind == JsonValueKind.Object && item.TryGetProperty("type", out JsonElement value) && HasValue(value))
+            if (item.ValueKind == JsonValueKind.Object && item.TryGetProperty("type", out JsonElement typeValue) && HasValue(typeValue))
             {
-                if (item.TryGetProperty("visible", out JsonElement value2) && HasValue(value2))
+                if (item.TryGetProperty("visible", out JsonElement visibleValue) && HasValue(visibleValue))
                 {
-                    visible = value2.GetBoolean();
+                    visible = visibleValue.GetBoolean();
                 }
-                string str = value.GetString();
-                string text = "";
-                if (item.TryGetProperty("name", out JsonElement value3) && HasValue(value3))
+                string typeName = typeValue.GetString();
+                string name = "";
+                if (item.TryGetProperty("name", out JsonElement nameValue) && HasValue(nameValue))
                 {
-                    text = value3.GetString();
+                    name = nameValue.GetString();
                 }
                 List<KeyValuePair<string, object>> list = new List<KeyValuePair<string, object>>();
                 foreach (JsonProperty formItem in item.EnumerateObject())
@@ -576,7 +576,7 @@ public class QXForm
                     {
                         // Only table headers get their "columns" array converted to lists; for
                         // other types "columns" is stored as a raw JsonElement.
-                        if (string.Equals(str, "table-header", StringComparison.OrdinalIgnoreCase) || string.Equals(str, "tableheader", StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(typeName, "table-header", StringComparison.OrdinalIgnoreCase) || string.Equals(typeName, "tableheader", StringComparison.OrdinalIgnoreCase))
                         {
                             List<object> ja = ReadJsonArray(formItem.Value);
                             list.Add(new KeyValuePair<string, object>(formItem.Name, ja));
@@ -592,11 +592,11 @@ public class QXForm
                         list.Add(new KeyValuePair<string, object>(formItem.Name, formItem.Value));
                     }
                 }
-                QXFormItemType formItemType = QXFormItemTypeConvertor.FromString(str);
+                QXFormItemType formItemType = QXFormItemTypeConvertor.FromString(typeName);
                 // Unknown types are logged and skipped so one bad item does not abort loading.
                 if (formItemType == QXFormItemType.None)
                 {
-                    QXLog.AddErrLog("Unknown type: " + str);
+                    QXLog.AddErrLog("Unknown type: " + typeName);
                     continue;
                 }
 
@@ -606,14 +606,14 @@ public class QXForm
                 }
                 // CreateFormItem returns null for types without a case there (other than None
                 // and Comment), which would make the next line throw.
-                QXFormItem formItem2 = CreateFormItem(formItemType);
+                QXFormItem newItem = CreateFormItem(formItemType);
                 // An item without a name gets a generated "item-N" one.
-                formItem2.Name = string.IsNullOrEmpty(text) ? $"item-{++num}" : text;
-                formItem2.ZOrder = isBackground ? QXFormZOrder.Background : QXFormZOrder.Foreground;
-                formItem2.Type = formItemType;
-                formItem2.Properties = list;
-                formItem2.Visible = visible;
-                AddFormItem(formItem2);
+                newItem.Name = string.IsNullOrEmpty(name) ? $"item-{++unnamedCount}" : name;
+                newItem.ZOrder = isBackground ? QXFormZOrder.Background : QXFormZOrder.Foreground;
+                newItem.Type = formItemType;
+                newItem.Properties = list;
+                newItem.Visible = visible;
+                AddFormItem(newItem);
             }
         }
     }
@@ -712,58 +712,58 @@ public class QXForm
     private void ReadTableData(ref JsonElement jsonElement)
     {
         // Entries without a non-null "name" are dropped.
-        foreach (JsonElement item2 in jsonElement.EnumerateArray())
+        foreach (JsonElement tableItem in jsonElement.EnumerateArray())
         {
-            if (HasValue(item2) && item2.ValueKind == JsonValueKind.Object)
+            if (HasValue(tableItem) && tableItem.ValueKind == JsonValueKind.Object)
             {
                 JsonElement value;
                 bool isFoundColumnHeader = false;
-                if (item2.TryGetProperty("name", out value))
+                if (tableItem.TryGetProperty("name", out value))
                 {
                     if (HasValue(value))
                     {
                         string tableDataName = value.GetString();
                         List<KeyValuePair<string, object>> list = new List<KeyValuePair<string, object>>();
-                        foreach (JsonProperty formItem in item2.EnumerateObject())
+                        foreach (JsonProperty formItem in tableItem.EnumerateObject())
                         {
                             if (formItem.Name.StartsWith("//") || formItem.Name == "name") continue;
                             // An empty "data" or "columns" array adds nothing. "columns" then
                             // falls back to the matching table header below.
                             if (formItem.Name == "data")
                             {
-                                List<object> list3 = ReadJsonArray(formItem.Value);
-                                if (list3.Count > 0)
+                                List<object> arrayItems = ReadJsonArray(formItem.Value);
+                                if (arrayItems.Count > 0)
                                 {
-                                    list.Add(new KeyValuePair<string, object>(formItem.Name, list3));
+                                    list.Add(new KeyValuePair<string, object>(formItem.Name, arrayItems));
                                 }
                             }
                             else if (formItem.Name == "columns")
                             {
-                                List<object> list3 = ReadJsonArray(formItem.Value);
-                                if (list3.Count > 0)
+                                List<object> arrayItems = ReadJsonArray(formItem.Value);
+                                if (arrayItems.Count > 0)
                                 {
-                                    list.Add(new KeyValuePair<string, object>(formItem.Name, list3));
+                                    list.Add(new KeyValuePair<string, object>(formItem.Name, arrayItems));
                                     isFoundColumnHeader = true;
                                 }
                             }
                             else if (formItem.Name == "rows-template")
                             {
-                                List<KeyValuePair<string, object>> list2 = new List<KeyValuePair<string, object>>();
+                                List<KeyValuePair<string, object>> rowTemplate = new List<KeyValuePair<string, object>>();
                                 foreach (JsonProperty item in formItem.Value.EnumerateObject())
                                 {
                                     if (item.Name.StartsWith("//")) continue;
-                                    if (list2.Any(p => p.Key == item.Name))
+                                    if (rowTemplate.Any(p => p.Key == item.Name))
                                     {
-                                        list2[list2.FindIndex(p => p.Key == item.Name)] = new KeyValuePair<string, object>(item.Name, item.Value);
+                                        rowTemplate[rowTemplate.FindIndex(p => p.Key == item.Name)] = new KeyValuePair<string, object>(item.Name, item.Value);
                                     }
                                     else
                                     {
-                                        list2.Add(new KeyValuePair<string, object>(item.Name, item.Value));
+                                        rowTemplate.Add(new KeyValuePair<string, object>(item.Name, item.Value));
                                     }
                                 }
-                                if (list2.Count > 0)
+                                if (rowTemplate.Count > 0)
                                 {
-                                    list.Add(new KeyValuePair<string, object>(formItem.Name, list2));
+                                    list.Add(new KeyValuePair<string, object>(formItem.Name, rowTemplate));
                                 }
                                 // rows-template is stored twice: first as a key/value list, then
                                 // as the raw JsonElement. Lookups that use Find return the first
@@ -1691,9 +1691,9 @@ public class QXForm
                                 string value = "";
                                 string varName = match.Value;
                                 log = varName;
-                                if (TryGetPageData(varName.Substring(2, varName.Length - 4), out object value2))
+                                if (TryGetPageData(varName.Substring(2, varName.Length - 4), out object pageValue))
                                 {
-                                    value = value2.ToString();
+                                    value = pageValue.ToString();
                                 }
                                 position = position.Replace(match.Value, value);
                             }
@@ -1702,20 +1702,20 @@ public class QXForm
                     }
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                await QXLog.AddLogAsync($"Error parsing variable in text item [{log}] [{item.Name}]: {ex2.Message}");
+                await QXLog.AddLogAsync($"Error parsing variable in text item [{log}] [{item.Name}]: {ex.Message}");
             }
         }
         foreach (QXFormItem item in FormItemList.Where((QXFormItem x) => x.Type == QXFormItemType.Image))
         {
             try
             {
-                if (TryGetProperty<string>("raw", item.Properties, out string rect))
+                if (TryGetProperty<string>("raw", item.Properties, out string raw))
                 {
-                    if (!string.IsNullOrEmpty(rect) && IsExistVariable(rect))
+                    if (!string.IsNullOrEmpty(raw) && IsExistVariable(raw))
                     {
-                        foreach (Match match in Regex.Matches(rect, @"(\{\{(.+?)\}\})", RegexOptions.IgnoreCase | RegexOptions.Multiline))
+                        foreach (Match match in Regex.Matches(raw, @"(\{\{(.+?)\}\})", RegexOptions.IgnoreCase | RegexOptions.Multiline))
                         {
                             string varValue = "";
                             string varName = match.Value;
@@ -1731,11 +1731,11 @@ public class QXForm
                         }
                     }
                 }
-                if (TryGetProperty<string>("rect", item.Properties, out string rect2))
+                if (TryGetProperty<string>("rect", item.Properties, out string rect))
                 {
-                    if (!string.IsNullOrEmpty(rect2) && IsExistVariable(rect2))
+                    if (!string.IsNullOrEmpty(rect) && IsExistVariable(rect))
                     {
-                        foreach (Match match in Regex.Matches(rect2, @"(\{\{(.+?)\}\})", RegexOptions.IgnoreCase | RegexOptions.Multiline))
+                        foreach (Match match in Regex.Matches(rect, @"(\{\{(.+?)\}\})", RegexOptions.IgnoreCase | RegexOptions.Multiline))
                         {
                             string varValue = "";
                             string varName = match.Value;
@@ -1744,9 +1744,9 @@ public class QXForm
                             {
                                 varValue = value.ToString();
                             }
-                            rect2 = rect2.Replace(match.Value, varValue);
+                            rect = rect.Replace(match.Value, varValue);
                         }
-                        item.SetProperty("rect", rect2);
+                        item.SetProperty("rect", rect);
                     }
                 }
                 if (TryGetProperty<string>("position", item.Properties, out string position))
@@ -1758,9 +1758,9 @@ public class QXForm
                             string value = "";
                             string varName = match.Value;
                             log = varName;
-                            if (TryGetPageData(varName.Substring(2, varName.Length - 4), out object value2))
+                            if (TryGetPageData(varName.Substring(2, varName.Length - 4), out object pageValue))
                             {
-                                value = value2.ToString();
+                                value = pageValue.ToString();
                             }
                             position = position.Replace(match.Value, value);
                         }
@@ -1768,9 +1768,9 @@ public class QXForm
                     }
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                await QXLog.AddLogAsync($"Error parsing variable in image item [{log}] [{item.Name}]: {ex2.Message}");
+                await QXLog.AddLogAsync($"Error parsing variable in image item [{log}] [{item.Name}]: {ex.Message}");
             }
         }
     }
@@ -1796,17 +1796,17 @@ public class QXForm
         {
             List<KeyValuePair<string, object>> alignmentItems = new List<KeyValuePair<string, object>>();
             rows.Add(rowItems);
-            List<object> list2 = new List<object>();
-            foreach (List<KeyValuePair<string, object>> columnItem2 in table.Columns)
+            List<object> cells = new List<object>();
+            foreach (List<KeyValuePair<string, object>> column in table.Columns)
             {
-                List<KeyValuePair<string, object>> list3 = new List<KeyValuePair<string, object>>();
-                string? propertyValue = GetPropertyValue<string>("name", columnItem2);
+                List<KeyValuePair<string, object>> cellItems = new List<KeyValuePair<string, object>>();
+                string? propertyValue = GetPropertyValue<string>("name", column);
                 if (propertyValue == null)
                 {
                     continue;
                 }
                 // Copies every column setting except "text" into the per-cell list.
-                list3.AddRange(columnItem2.Where(x => !copyColumnsName.Contains(x.Key)));
+                cellItems.AddRange(column.Where(x => !copyColumnsName.Contains(x.Key)));
                 string textResult = "";
                 string varResult = "";
                 string varRowTemplate;
@@ -1838,26 +1838,25 @@ public class QXForm
                 }
                 if (textResult.Contains('\n'))
                 {
-                    string[] array = textResult.Split(new string[1] { "\n" }, StringSplitOptions.None);
-                    string[] array2 = array;
-                    foreach (string text in array2)
+                    string[] lines = textResult.Split(new string[1] { "\n" }, StringSplitOptions.None);
+                    foreach (string line in lines)
                     {
-                        string value = text.Trim();
+                        string value = line.Trim();
                         if (value.Length == 0)
                         {
                             value = " ";
                         }
-                        list3.Add(new KeyValuePair<string, object>("text-result", value));
+                        cellItems.Add(new KeyValuePair<string, object>("text-result", value));
                     }
                 }
                 else
                 {
-                    list3.Add(new KeyValuePair<string, object>("text-result", textResult));
+                    cellItems.Add(new KeyValuePair<string, object>("text-result", textResult));
                 }
 
-                list2.Add(list3);
+                cells.Add(cellItems);
             }
-            rows.Add(list2);
+            rows.Add(cells);
         }
     }
 
@@ -2390,9 +2389,9 @@ public class QXForm
                     // Separators are drawn after each column except the last, since the last edge
                     // is the outer border.
                     int c = columnsGroup.Count;
-                    foreach (List<KeyValuePair<string, object>> item2 in columnsGroup)
+                    foreach (List<KeyValuePair<string, object>> column in columnsGroup)
                     {
-                        string strWidth = GetPropertyValue<string>("width", item2);
+                        string strWidth = GetPropertyValue<string>("width", column);
                         float width = 0;
                         // Columns without a parsable width add no offset and draw no separator.
                         if (!string.IsNullOrEmpty(strWidth) && TryGetValue(strWidth, out var fWidth))
@@ -2455,9 +2454,9 @@ public class QXForm
                 float maxHeight = 0f;
                 SKPoint p = rectContent.Location;
                 SKPoint p1 = rectContent.Location;
-                foreach (List<KeyValuePair<string, object>> item2 in option.Columns)
+                foreach (List<KeyValuePair<string, object>> column in option.Columns)
                 {
-                    string colName = GetPropertyValue<string>("name", item2);
+                    string colName = GetPropertyValue<string>("name", column);
                     if (colName != null)
                     {
                         string textResult = "";
@@ -2487,8 +2486,8 @@ public class QXForm
                             }
                             textResult = varResult.Trim();
                         }
-                        string strWidth = GetPropertyValue<string>("width", item2);
-                        string strDataAlignment = GetPropertyValue<string>("data-alignment", item2);
+                        string strWidth = GetPropertyValue<string>("width", column);
+                        string strDataAlignment = GetPropertyValue<string>("data-alignment", column);
                         float width = 0;
                         if (!string.IsNullOrEmpty(strWidth) && TryGetValue(strWidth, out var fWidth))
                         {
@@ -2550,11 +2549,11 @@ public class QXForm
                 float maxHeight = 0f;
                 SKPoint p = rectContent.Location;
                 SKPoint p1 = rectContent.Location;
-                foreach (List<KeyValuePair<string, object>> item2 in option.Columns)
+                foreach (List<KeyValuePair<string, object>> column in option.Columns)
                 {
-                    string textResult = GetPropertyValue<string>("text-result", item2);
-                    string strWidth = GetPropertyValue<string>("width", item2);
-                    string strDataAlignment = GetPropertyValue<string>("data-alignment", item2);
+                    string textResult = GetPropertyValue<string>("text-result", column);
+                    string strWidth = GetPropertyValue<string>("width", column);
+                    string strDataAlignment = GetPropertyValue<string>("data-alignment", column);
                     float width = 0;
                     if (!string.IsNullOrEmpty(strWidth) && TryGetValue(strWidth, out var fWidth))
                     {
