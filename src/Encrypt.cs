@@ -18,7 +18,7 @@ namespace CYTEVIO
                 secret = Secret;
             }
 
-            byte[] array;
+            byte[] encrypted;
 
             using (Aes aes = Aes.Create())
             {
@@ -29,19 +29,19 @@ namespace CYTEVIO
 
                 using (var memoryStream = new MemoryStream())
                 {
-                    using (var cryptoStream = new CryptoStream((Stream)memoryStream, encryptor, CryptoStreamMode.Write))
+                    using (var cryptoStream = new CryptoStream(memoryStream, encryptor, CryptoStreamMode.Write))
                     {
-                        using (StreamWriter streamWriter = new StreamWriter((Stream)cryptoStream))
+                        using (StreamWriter streamWriter = new StreamWriter(cryptoStream))
                         {
                             streamWriter.Write(plainText);
                         }
 
-                        array = memoryStream.ToArray();
+                        encrypted = memoryStream.ToArray();
                     }
                 }
             }
 
-            return Convert.ToBase64String(array);
+            return Convert.ToBase64String(encrypted);
         }
 
         public static string DecryptString(string cipherText, string secret = "")
@@ -62,9 +62,9 @@ namespace CYTEVIO
 
                 using (var memoryStream = new MemoryStream(buffer))
                 {
-                    using (var cryptoStream = new CryptoStream((Stream)memoryStream, decryptor, CryptoStreamMode.Read))
+                    using (var cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read))
                     {
-                        using (StreamReader streamReader = new StreamReader((Stream)cryptoStream))
+                        using (StreamReader streamReader = new StreamReader(cryptoStream))
                         {
                             return streamReader.ReadToEnd();
                         }
