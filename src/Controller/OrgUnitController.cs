@@ -35,8 +35,6 @@ namespace CYTEVIO.Controller
             var reqOrgUnit = QXJsonNode.ToString(parameter["orgunit"]);
             if (string.IsNullOrEmpty(reqOrgUnit)) return MakeJsonResult.FailNoData();
 
-            var c = HttpContext.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier");
-
             var loggedInUser = User.Identity.Name;
             var isAll = string.Compare(reqOrgUnit, "all", true) == 0;
             var orgUnitItem = QXAppsetting.OrgUnit.Get(reqOrgUnit);
