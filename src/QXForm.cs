@@ -1794,7 +1794,6 @@ public class QXForm
         // Each data row is followed in rows by its expanded column list.
         foreach (List<KeyValuePair<string, object>> rowItems in table.DataRows)
         {
-            List<KeyValuePair<string, object>> alignmentItems = new List<KeyValuePair<string, object>>();
             rows.Add(rowItems);
             List<object> cells = new List<object>();
             foreach (List<KeyValuePair<string, object>> column in table.Columns)

@@ -227,7 +227,7 @@ namespace CYTEVIO
                                     Code = QXDBRow.GetFieldValueString(ref sqlreader, "code"),
                                     Name = QXDBRow.GetFieldValueString(ref sqlreader, "name")
                                 };
-                                aList.Add((IMasterTableItem)arec);
+                                aList.Add(arec);
                                 count++;
                             }
                         }

@@ -43,8 +43,6 @@ namespace CYTEVIO.Controller
 
             if (Request.Cookies.TryGetValue(IdentityCookieKey, out var cookieApplicationID))
             {
-                var u = await UserManager.FindByNameAsync(loggedInUser);
-
                 if (await QXUserProfiles.IsAdminRoleAsync(loggedInUser))
                 {
                     QXAppsetting.OrgUnit.UserSessionsManager.Set(new QXOrgUnitUserItem()
